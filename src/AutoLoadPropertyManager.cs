@@ -1,4 +1,4 @@
-using PVCommunicationLayer;
+using static pvkioskcore.PVCommunicationLayer;
 
 namespace pvkioskcore
 {
