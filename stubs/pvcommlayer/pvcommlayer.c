@@ -191,6 +191,7 @@ PVCOMMLAYER_API void PVCommLayerGetControllerName(void *lib, char *outResult)
     memcpy(outResult, layer->controllerName, layer->sizeControllerName);
 }
 
+/* The viewers get the same page as the web server: the stand-in serves no other. */
 PVCOMMLAYER_API unsigned int PVCommLayerGetSizeUrlForPVWebServer(void *lib)
 {
     return ((PVCommLayer *)lib)->sizeUrl;
@@ -204,24 +205,22 @@ PVCOMMLAYER_API void PVCommLayerGetUrlForPVWebServer(void *lib, char *outResult)
 
 PVCOMMLAYER_API unsigned int PVCommLayerGetSizeUrlForPVMSViewer(void *lib)
 {
-    return ((PVCommLayer *)lib)->sizeUrl;
+    return PVCommLayerGetSizeUrlForPVWebServer(lib);
 }
 
 PVCOMMLAYER_API void PVCommLayerGetUrlForPVMSViewer(void *lib, char *outResult)
 {
-    PVCommLayer *layer = lib;
-    memcpy(outResult, layer->url, layer->sizeUrl);
+    PVCommLayerGetUrlForPVWebServer(lib, outResult);
 }
 
 PVCOMMLAYER_API unsigned int PVCommLayerGetSizeUrlForDisklavierViewer(void *lib)
 {
-    return ((PVCommLayer *)lib)->sizeUrl;
+    return PVCommLayerGetSizeUrlForPVWebServer(lib);
 }
 
 PVCOMMLAYER_API void PVCommLayerGetUrlForDisklavierViewer(void *lib, char *outResult)
 {
-    PVCommLayer *layer = lib;
-    memcpy(outResult, layer->url, layer->sizeUrl);
+    PVCommLayerGetUrlForPVWebServer(lib, outResult);
 }
 
 PVCOMMLAYER_API unsigned char PVCommLayerShouldTransitionToFullScreenMode(void *lib)
