@@ -474,6 +474,7 @@ namespace pvkioskcore
             if (saveWindowState)
             {
                 var path = GetFilePath();
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 
 
                 //Get isMaximized for saving
