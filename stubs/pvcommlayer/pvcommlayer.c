@@ -171,9 +171,10 @@ PVCOMMLAYER_API void PVCommLayerLoadSharedControllerFileData(void *lib, const ch
     PVCommLayer *layer = lib;
     (void)sharedMemorySize;
     Keep(&layer->controllerName, &layer->sizeControllerName, sharedMemoryName, (unsigned int)sizeSharedMemoryName);
-    /* Data handed over in shared memory comes with no pass code. */
-    free(layer->code);
-    layer->code = NULL;
+    /* The stand-in does not read the controller data: it treats it as loaded with an empty
+       Power User pass code, as the auto-load form with Empty and 2 does. */
+    Keep(&layer->code, NULL, "", 0);
+    layer->codeType = 2;
     if (layer->didFinishLoadFile != NULL)
     {
         layer->didFinishLoadFile(1);
