@@ -163,7 +163,7 @@ namespace pvkioskcore
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern uint GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpReturnedString, uint nSize, string lpFileName);
 
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int WritePrivateProfileString(string lpAppName, string lpKeyName, string lpString, string lpFileName);
 
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Enabled = false };
@@ -181,6 +181,7 @@ namespace pvkioskcore
         bool isBackedUpWebClientState = false;
         bool isClosingApp = false;
         string sharedMemoryName1 = "";
+        Task webViewInitializeTask = Task.CompletedTask;
         /// <summary>
         /// Pack = 1 with fixed-length Unicode strings gives a layout of 8 + 16 + 100 characters,
         /// that is 248 bytes, followed by three 4-byte ints, for 260 bytes in total. The launcher's
@@ -337,10 +338,10 @@ namespace pvkioskcore
             processInfo.UseShellExecute = true;
             //最後にpvkioskを起動した際にnonSplashで起動したか否かのフラグ
             if (nonSplash) { processInfo.Arguments = "nonSplash"; }
-            string pvkioskPath = "..\\pvkiosk\\pvkiosk.exe";
+            string pvkioskPath = System.IO.Path.Combine(AppContext.BaseDirectory, "..\\pvkiosk\\pvkiosk.exe");
             if (!File.Exists(pvkioskPath))
             {
-                pvkioskPath = "..\\deploy\\pvkiosk\\pvkiosk.exe";
+                pvkioskPath = System.IO.Path.Combine(AppContext.BaseDirectory, "..\\deploy\\pvkiosk\\pvkiosk.exe");
             }
 
             if (File.Exists(pvkioskPath))
@@ -786,7 +787,7 @@ namespace pvkioskcore
 
         private void WebView_Initialized(object? sender, EventArgs e)
         {
-            _ = InitializeWebView();
+            webViewInitializeTask = InitializeWebView();
         }
 
         private async Task InitializeWebView()
@@ -801,6 +802,11 @@ namespace pvkioskcore
 
         private void WebView_CoreWebView2InitializationCompleted(object? sender, CoreWebView2InitializationCompletedEventArgs e)
         {
+            // CoreWebView2 is null when initialization failed.
+            if (!e.IsSuccess)
+            {
+                return;
+            }
             //In release mode, set WebView2 settings
             SetWebView2Settings();
         }
@@ -1024,7 +1030,11 @@ namespace pvkioskcore
                 // The launcher creates this mapping when its data is ready. Until then
                 // OpenExisting throws FileNotFoundException, so this method returns and the 100 ms
                 // timer calls it again.
-                accessor = MemoryMappedFile.OpenExisting(sharedControllerMemoryName).CreateViewAccessor();
+                // The view keeps the mapping alive, so the file handle is released at once.
+                using (MemoryMappedFile mappedFile = MemoryMappedFile.OpenExisting(sharedControllerMemoryName))
+                {
+                    accessor = mappedFile.CreateViewAccessor();
+                }
             }
             catch (FileNotFoundException fe)
             {
@@ -1049,6 +1059,7 @@ namespace pvkioskcore
             // Only the prefix up to the first UTF-16 null becomes the path, so anything after that
             // null in the mapping is ignored.
             accessor.ReadArray(0, fileInfoBytes, 0, byteLength);
+            accessor.Dispose();
 
             // 共有メモリから読み込んだ情報をアンマネージ領域へコピー
             Marshal.Copy(fileInfoBytes, 0, ptr, byteLength);
@@ -1158,6 +1169,7 @@ namespace pvkioskcore
             if (!result)
             {
                 ErrorClose(pvkioskcore.Properties.Resources.ERROR_FAILED_INITIALIZE_PVCOMMUNICATIONLAYER);
+                return;
             }
 
             // The close button stays inert until the communication layer has initialized.
@@ -1168,9 +1180,12 @@ namespace pvkioskcore
             string url = PVCommunicationLayer.Shared.GetURLForPVWebServer();
             try
             {
-                webView.Source = new Uri(url);
+                // The address is set only once the explicit initialization has completed;
+                // setting it earlier would initialize the browser with the default environment.
+                var uri = new Uri(url);
+                webViewInitializeTask.ContinueWith(task => webView.Source = uri, TaskScheduler.FromCurrentSynchronizationContext());
             }
-            catch (Exception) { ErrorClose(pvkioskcore.Properties.Resources.ERROR_UNEXPECTED); }
+            catch (Exception) { ErrorClose(pvkioskcore.Properties.Resources.ERROR_UNEXPECTED); return; }
 
             // emulation mode launch.
             if (isEmulationMode)
@@ -1212,6 +1227,7 @@ namespace pvkioskcore
             if (!result)
             {
                 Close();
+                return;
             }
 
             // Set Window Title

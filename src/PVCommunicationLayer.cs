@@ -82,19 +82,21 @@ namespace pvkioskcore
 
         protected virtual void Dispose(bool bDisposing)
         {
-            // Sandboxes are deleted before the library is stopped and released.
-            DeleteSandboxes();
             if(m_isInstanceRunning)
             {
                 // Stop is called only if initialization reported success. Release runs whenever an
                 // instance handle exists, including after a failed start.
                 PVCommLayerStop(m_instance);
+                m_isInstanceRunning = false;
             }
             if(m_instance != IntPtr.Zero)
             {
                 PVCommLayerReleaseInstance(m_instance);
                 m_instance = IntPtr.Zero;
             }
+            // Sandboxes are deleted after the library is stopped and released, so it holds no
+            // file in them open.
+            DeleteSandboxes();
             if (bDisposing)
             {
                 GC.SuppressFinalize(this);
@@ -135,7 +137,7 @@ namespace pvkioskcore
                 return;
             }
             m_dispatcher = dispatcher;
-            m_instance = PVCommLayerCreateInstance(System.Text.Encoding.UTF8.GetBytes("windows"));
+            m_instance = PVCommLayerCreateInstance(System.Text.Encoding.UTF8.GetBytes("windows\0"));
             if (m_instance == IntPtr.Zero)
             {
                 // When creating the instance fails, this call is made directly on the caller's
@@ -165,7 +167,7 @@ namespace pvkioskcore
                 PVCommLayerSetCBDidUnlockScreen(m_instance, m_cbDidUnlockScreen);
                 PVCommLayerSetCBDidTriggerReloadController(m_instance, m_cbDidTriggerReloadController);
 
-                PVCommLayerStart(m_instance, Encoding.UTF8.GetBytes(configFilePath));
+                PVCommLayerStart(m_instance, Encoding.UTF8.GetBytes(configFilePath + "\0"));
             }
         }
 
@@ -262,15 +264,15 @@ namespace pvkioskcore
             // version string.
             string strPathSandboxDir = appData + @"\Yamaha\PVKiosk\" + version + @"\tmp\" + uuid;
             string strPathResourcesDir = strPathSandboxDir + @"\resources";
-            // The source paths are relative, so they resolve against the current working
-            // directory, not the executable folder. A missing source folder is skipped silently by
-            // CopyDirectory.
-            CopyDirectory(@".\resources\public", strPathResourcesDir + @"\public", true);
-            CopyDirectory(@".\resources\files", strPathResourcesDir + @"\files", true);
+            // The source paths are resolved against the executable folder, so they are found
+            // whatever the current working directory is. A missing source folder is skipped
+            // silently by CopyDirectory.
+            CopyDirectory(Path.Combine(AppContext.BaseDirectory, @"resources\public"), strPathResourcesDir + @"\public", true);
+            CopyDirectory(Path.Combine(AppContext.BaseDirectory, @"resources\files"), strPathResourcesDir + @"\files", true);
             string strPathSandboxPVConfig = strPathSandboxDir + @"\pvconfig.json"; ;
             // File.Copy runs before the rewrite so the bundled config is never modified. The
             // destination is new because its folder name is a fresh GUID.
-            System.IO.File.Copy(@".\pvconfig.json", strPathSandboxPVConfig);
+            System.IO.File.Copy(Path.Combine(AppContext.BaseDirectory, "pvconfig.json"), strPathSandboxPVConfig);
 
             // The boolean result is ignored. A config whose root is not a JSON object leaves the
             // sandbox copy truncated to empty, because File.Create has already cleared it.
@@ -463,8 +465,9 @@ namespace pvkioskcore
             byte[] utf8FilePath = Encoding.UTF8.GetBytes(filePath);
             byte[] fileNamePath = Encoding.UTF8.GetBytes(fileName);
             // The lengths passed are UTF-8 byte counts, not character counts. For example,
-            // "é.ypvc" is 6 characters but 7 bytes. The code buffer is sent without a length.
-            PVCommLayerLoadYpvcFile(m_instance, utf8FilePath, utf8FilePath.Length, fileNamePath, fileNamePath.Length, Encoding.UTF8.GetBytes(code), (int)(codeType), isEmulationMode);
+            // "é.ypvc" is 6 characters but 7 bytes. The code buffer is sent zero-terminated,
+            // without a length.
+            PVCommLayerLoadYpvcFile(m_instance, utf8FilePath, utf8FilePath.Length, fileNamePath, fileNamePath.Length, Encoding.UTF8.GetBytes(code + "\0"), (int)(codeType), isEmulationMode);
         }
 
         public void LoadSharedControllerFileData(string sharedMemoryName, string sharedMemorySize)
@@ -542,13 +545,13 @@ namespace pvkioskcore
 
         public bool CheckAdministratorCode(String code)
         {
-            // A null code is sent as an empty byte array rather than a null pointer.
+            // A null code is sent as an empty zero-terminated string rather than a null pointer.
             String tempCode = "";
             if (code != null)
             {
                 tempCode = code;
             }
-            byte[] byteCode = Encoding.UTF8.GetBytes(tempCode);
+            byte[] byteCode = Encoding.UTF8.GetBytes(tempCode + "\0");
             var isSuccess = PVCommLayerCheckCurrentlyLoadedFilePassCode(m_instance, byteCode, (int)PassCodeType.Admin);
             return isSuccess;
         }
@@ -560,7 +563,7 @@ namespace pvkioskcore
             {
                 tempCode = code;
             }
-            byte[] byteCode = Encoding.UTF8.GetBytes(tempCode);
+            byte[] byteCode = Encoding.UTF8.GetBytes(tempCode + "\0");
             var isSuccess = PVCommLayerCheckCurrentlyLoadedFilePassCode(m_instance, byteCode, (int)PassCodeType.PowerUser);
             return isSuccess;
         }

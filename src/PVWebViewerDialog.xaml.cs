@@ -1,6 +1,7 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using pvkioskcore;
@@ -25,23 +26,37 @@ namespace pvkioskcore
             this.Owner = owner;
             this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            // The initialization task is discarded, so failures inside it are not caught here;
-            // only the synchronous start of the call and a malformed address land in this catch.
+            // Failures inside the initialization are shown by its continuation; only the
+            // synchronous start of the call and a malformed address land in this catch.
             try
             {
 
                 // 本インスタンス生成時にWebView2の初期化実行
-                _ = PVKioskCoreCommon.TriggerInitializeWebView2(webView);
+                var initializeTask = PVKioskCoreCommon.TriggerInitializeWebView2(webView);
 
-                // 詳細パスのアドレス設定を実施する
-                webView.Source = new System.Uri(address);
+                // 詳細パスのアドレス設定は、初期化の完了後に実施する
+                // (先に設定すると既定の環境で初期化されてしまうため)
+                var uri = new System.Uri(address);
+                initializeTask.ContinueWith(task =>
+                {
+                    if (!task.IsFaulted)
+                    {
+                        webView.Source = uri;
+                    }
+                    // 既に閉じられている場合はエラーを表示しない
+                    else if (IsVisible)
+                    {
+                        new ErrorDialog(this, Properties.Resources.ERROR_UNEXPECTED).ShowDialog();
+                        Close();
+                    }
+                }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             catch (Exception)
             {
-                // The error dialog is modal and owned by this window, so it blocks until dismissed
-                // before the window closes.
+                // The error dialog is modal, so it blocks until dismissed. The window is not shown
+                // yet, so it closes once it has loaded, after the caller has shown it.
                 new ErrorDialog(this, Properties.Resources.ERROR_UNEXPECTED).ShowDialog();
-                Close();
+                Loaded += (s, e) => Close();
             }
 
             // フルスクリーン状態の場合
@@ -139,6 +154,11 @@ namespace pvkioskcore
         /// </summary>
         private void WebView_CoreWebView2InitializationCompleted(object? sender, CoreWebView2InitializationCompletedEventArgs e)
         {
+            // 初期化失敗時はCoreWebView2が存在しない (エラーは初期化タスク側で表示する)
+            if (!e.IsSuccess)
+            {
+                return;
+            }
             // ズームコントロールを無効化
             webView.CoreWebView2.Settings.IsZoomControlEnabled = false;
             // デフォルトのコンテキストメニューを無効化
