@@ -180,7 +180,7 @@ namespace pvkioskcore
         bool isCloseButtonEnabled = false;
         bool isBackedUpWebClientState = false;
         bool isClosingApp = false;
-        string sharedMemoryName1 = "";
+        string startUpSharedMemoryName = "";
         Task webViewInitializeTask = Task.CompletedTask;
         /// <summary>
         /// Pack = 1 with fixed-length Unicode strings gives a layout of 8 + 16 + 100 characters,
@@ -991,7 +991,7 @@ namespace pvkioskcore
 
             // 共有メモリオープン
             SharedMemory<Shared_Start_Up_Info> sharedMemory = new SharedMemory<Shared_Start_Up_Info>();
-            if ( sharedMemory.Open(sharedMemoryName1) == false )
+            if ( sharedMemory.Open(startUpSharedMemoryName) == false )
             {
                 Console.WriteLine("C#: failed to open shared memory.");
                 Application.Current.Shutdown();
@@ -1081,7 +1081,7 @@ namespace pvkioskcore
             timerForCheckControllerFileInfo.Stop();
 
             // pvkiosk.exeへの応答
-            SetIsFinishedReadControllerInfoToSharedMemory(sharedMemoryName1);
+            SetIsFinishedReadControllerInfoToSharedMemory(startUpSharedMemoryName);
 
             // pvkiosk.cs の起動許可
             Show();
@@ -1200,12 +1200,12 @@ namespace pvkioskcore
                 // standby mode launch
                 if(args[3] == "--standby" && isBackedUpWebClientState == false){
                     Console.WriteLine("standby");
-                    sharedMemoryName1 = args[1];
-                    Console.WriteLine(sharedMemoryName1);
+                    startUpSharedMemoryName = args[1];
+                    Console.WriteLine(startUpSharedMemoryName);
 
                     // The launcher waits on isFinishedInitialize before it hands over a file, so
                     // polling starts only after this write.
-                    if ( SetIsFinishedInitializeToSharedMemory( sharedMemoryName1 ) == false )
+                    if ( SetIsFinishedInitializeToSharedMemory( startUpSharedMemoryName ) == false )
                     {
                         Application.Current.Shutdown();
                     }
