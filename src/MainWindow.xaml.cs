@@ -98,14 +98,14 @@ namespace pvkioskcore
                 // keys.
                 if (wParam == 0x100 || wParam == 0x101 || wParam == 0x104 || wParam == 0x105)
                 {   //when key down or key up
-                    short altKeyState0 = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.LeftAlt));
-                    short altKeyState1 = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.RightAlt));
-                    short ctrlKeyState0 = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.LeftCtrl));
-                    short ctrlKeyState1 = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.RightCtrl));
+                    short leftAltKeyState = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.LeftAlt));
+                    short rightAltKeyState = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.RightAlt));
+                    short leftCtrlKeyState = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.LeftCtrl));
+                    short rightCtrlKeyState = GetAsyncKeyState(KeyInterop.VirtualKeyFromKey(Key.RightCtrl));
 
                     // The high bit of GetAsyncKeyState is set while the key is physically down.
-                    bool isAltKeyDown = (altKeyState0 & 0x8000) != 0 || (altKeyState1 & 0x8000) != 0;
-                    bool isCtrlKeyDown = ((ctrlKeyState0 & 0x8000) != 0 || (ctrlKeyState1 & 0x8000) != 0);
+                    bool isAltKeyDown = (leftAltKeyState & 0x8000) != 0 || (rightAltKeyState & 0x8000) != 0;
+                    bool isCtrlKeyDown = ((leftCtrlKeyState & 0x8000) != 0 || (rightCtrlKeyState & 0x8000) != 0);
 
                     // The && terms bind tighter than ||, so each modifier applies only to the key
                     // it is paired with.
