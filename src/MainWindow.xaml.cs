@@ -362,14 +362,14 @@ namespace pvkioskcore
         private void StartupProcess()
         {
             // Handlers are attached before Initialize so the finish event cannot be missed.
-            RegisterPVCommunicationLayerEventhandlers();
+            RegisterPVCommunicationLayerEventHandlers();
 
             PVCommunicationLayer.Shared.Initialize(
                 Dispatcher.CurrentDispatcher
                 );
         }
 
-        private void RegisterPVCommunicationLayerEventhandlers()
+        private void RegisterPVCommunicationLayerEventHandlers()
         {
             PVCommunicationLayer.Shared.EventDidFinishInitialize += PVCommLayerDidFinishInitialize;
             PVCommunicationLayer.Shared.EventDidFinishLoadFile += PVCommLayerDidFinishLoadFile;
@@ -379,7 +379,7 @@ namespace pvkioskcore
             PVCommunicationLayer.Shared.EventDidClickSetupPVMSLink += PVCommLayerDidClickSetupPVMSLink;
             PVCommunicationLayer.Shared.EventDidTriggerScreenLock += PVCommLayerDidTriggerScreenLock;
             PVCommunicationLayer.Shared.EventDidUnlockScreen += PVCommLayerDidUnlockScreen;
-            PVCommunicationLayer.Shared.EventDidTriggerReloadController += PVCommlayerDidTriggerReloadController;
+            PVCommunicationLayer.Shared.EventDidTriggerReloadController += PVCommLayerDidTriggerReloadController;
         }
 
         private void UnregisterPVCommunicationLayerEventHandlers()
@@ -392,7 +392,7 @@ namespace pvkioskcore
             PVCommunicationLayer.Shared.EventDidClickSetupPVMSLink -= PVCommLayerDidClickSetupPVMSLink;
             PVCommunicationLayer.Shared.EventDidTriggerScreenLock -= PVCommLayerDidTriggerScreenLock;
             PVCommunicationLayer.Shared.EventDidUnlockScreen -= PVCommLayerDidUnlockScreen;
-            PVCommunicationLayer.Shared.EventDidTriggerReloadController -= PVCommlayerDidTriggerReloadController;
+            PVCommunicationLayer.Shared.EventDidTriggerReloadController -= PVCommLayerDidTriggerReloadController;
         }
 
         #region Handling Ini File
@@ -1311,7 +1311,7 @@ namespace pvkioskcore
         {
         }
 
-        private void PVCommlayerDidTriggerReloadController()
+        private void PVCommLayerDidTriggerReloadController()
         {
             _ = BackupWebClientState(true);
         }
