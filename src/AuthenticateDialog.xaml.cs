@@ -68,7 +68,7 @@ namespace pvkioskcore
             if (administrator.IsChecked == true)
                 UserType = "Administrator";
             // An empty box gives an empty string, not null.
-            Password = passwordBox.Password.ToString();
+            Password = passwordBox.Password;
             // Only OK sets a true result; every other way out makes ShowDialog return false.
             this.DialogResult = true;
             this.Close();

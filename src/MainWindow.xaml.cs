@@ -1049,20 +1049,19 @@ namespace pvkioskcore
             }
 
             // デシリアライズに使うバッファを確保
-            int byteLength = size;
             // The buffer size comes from sharedMemorySize in the start-up block, so the launcher
             // must write that size to match the bytes it placed in the mapping.
-            byte[] fileInfoBytes = new byte[byteLength];
+            byte[] fileInfoBytes = new byte[size];
 
             // 共有メモリから byte[] 型に変換してにコピー
-            IntPtr ptr = Marshal.AllocCoTaskMem(byteLength);
+            IntPtr ptr = Marshal.AllocCoTaskMem(size);
             // Only the prefix up to the first UTF-16 null becomes the path, so anything after that
             // null in the mapping is ignored.
-            accessor.ReadArray(0, fileInfoBytes, 0, byteLength);
+            accessor.ReadArray(0, fileInfoBytes, 0, size);
             accessor.Dispose();
 
             // 共有メモリから読み込んだ情報をアンマネージ領域へコピー
-            Marshal.Copy(fileInfoBytes, 0, ptr, byteLength);
+            Marshal.Copy(fileInfoBytes, 0, ptr, size);
             // コピーしたものをstring型にキャストする
             string filePath = Marshal.PtrToStringUni(ptr);
             Marshal.FreeCoTaskMem(ptr);

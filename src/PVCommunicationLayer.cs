@@ -269,7 +269,7 @@ namespace pvkioskcore
             // silently by CopyDirectory.
             CopyDirectory(Path.Combine(AppContext.BaseDirectory, @"resources\public"), strPathResourcesDir + @"\public", true);
             CopyDirectory(Path.Combine(AppContext.BaseDirectory, @"resources\files"), strPathResourcesDir + @"\files", true);
-            string strPathSandboxPVConfig = strPathSandboxDir + @"\pvconfig.json"; ;
+            string strPathSandboxPVConfig = strPathSandboxDir + @"\pvconfig.json";
             // File.Copy runs before the rewrite so the bundled config is never modified. The
             // destination is new because its folder name is a fresh GUID.
             System.IO.File.Copy(Path.Combine(AppContext.BaseDirectory, "pvconfig.json"), strPathSandboxPVConfig);
@@ -570,8 +570,7 @@ namespace pvkioskcore
 
         public bool ShouldTransitionToFullScreenMode()
         {
-            var isSuccess = PVCommLayerShouldTransitionToFullScreenMode(m_instance);
-            return isSuccess;
+            return PVCommLayerShouldTransitionToFullScreenMode(m_instance);
         }
 
         public void SetFullScreenMode(bool isFullScreen, PassCodeType codeType)
